@@ -19,6 +19,7 @@ using System.Xml.XPath;
 using ExtUtils;
 using Ionic.Zip;
 using XAdES;
+using BelriZo;
 
 namespace JPKSend {
     public class JPKSend : IDisposable {

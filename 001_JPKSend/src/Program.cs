@@ -6,6 +6,7 @@ using System.Xml;
 using System.Xml.Xsl;
 using System.Security.Cryptography.X509Certificates;
 using JPKSend.Resources;
+using BelriZo;
 
 namespace JPKSend
 {
@@ -81,7 +82,7 @@ namespace JPKSend
 					}
 					else if ( args[argIndex] == "-data" )
 					{
-						tSigning = XAdES.SignMethod.AltinnEformidling;
+						tSigning = XAdES.SignMethod.MICRO;
 						argIndex++;
 						tData = args[argIndex];
 					}
@@ -95,11 +96,11 @@ namespace JPKSend
           }
           else if ( args[argIndex] == "-external" )
           {
-						tSigning = XAdES.SignMethod.InternalCertificate;
+						tSigning = XAdES.SignMethod.EXTERNAL;
           }
           else if ( args[argIndex] == "-pureexternal" )
           {
-						tSigning = XAdES.SignMethod.InternalCertificateXadesXMLDSign;
+						tSigning = XAdES.SignMethod.XML_DSIG;
           }
           else if ( args[argIndex] == "-systemcode" )
           {
@@ -223,9 +224,9 @@ namespace JPKSend
 							{
 								// The diagnostic status query uses the XAdES XML-DSig method in
 								// place of this one.
-								if ( tSigning == XAdES.SignMethod.AltinnEformidling )
+								if ( tSigning == XAdES.SignMethod.MICRO )
 								{
-									tSigning = XAdES.SignMethod.InternalCertificateXadesXMLDSign;
+									tSigning = XAdES.SignMethod.XML_DSIG;
 								}
 								Log.Add( "status in diagnostic mode" );
 								// Status is attempted only after a successful upload, since it

@@ -70,5 +70,15 @@ namespace BelriZo
                 logFile.Close();
             }
         }
+
+        public static void Add(Exception _exception)
+        {
+            Add(_exception, "");
+        }
+
+        public static void Add(Exception _exception, String _where)
+        {
+            Add(_where + " " + _exception.GetType().FullName + ": " + _exception.Message + Environment.NewLine + _exception.StackTrace);
+        }
     }
 }

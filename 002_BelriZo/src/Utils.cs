@@ -9,6 +9,7 @@ using System.Security;
 using System.Text.RegularExpressions;
 using System.Xml.Serialization;
 using System.Runtime.Serialization;
+using System.Security.Cryptography.X509Certificates;
 
 namespace BelriZo
 {
@@ -106,5 +107,12 @@ namespace BelriZo
             }
         }
         #endregion
+
+        public static void LogSerialNumbers(X509Certificate2 certificate)
+        {
+            Log.Add("certyfikat: " + certificate.Subject);
+            Log.Add("  wystawca: " + certificate.Issuer);
+            Log.Add("  numer seryjny: " + certificate.SerialNumber);
+        }
     }
 }

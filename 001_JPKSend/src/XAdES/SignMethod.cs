@@ -1,0 +1,11 @@
+namespace XAdES
+{
+    public enum SignMethod
+    {
+        QualifiedCertificate,
+        EXTERNAL,
+        XML_DSIG,
+        PLUGIN,
+        MICRO
+    }
+}
