@@ -1,0 +1,97 @@
+extern alias jpk;
+using System;
+using System.IO;
+using System.Xml;
+using jpk::XAdES;
+using Xunit;
+using JPKSendClass = jpk::JPKSend.JPKSend;
+
+namespace Tests
+{
+    /// <summary>
+    /// JPKSend's send and status jobs against the MF stand-in (stubs/mf_server.py), reached through
+    /// the http_proxy setting that tests/run.sh gives.
+    /// </summary>
+    public class SendTests
+    {
+        private readonly string folder = Path.Combine(Path.GetTempPath(), "jpksend-" + Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
+
+        public SendTests()
+        {
+            Directory.CreateDirectory(folder);
+            jpk::ExtUtils.WebRequestUtils.ReadyServicePoint();
+        }
+
+        private string Sample()
+        {
+            string file = folder + "jpk.xml";
+            File.WriteAllText(file, jpk::JPKSend.Resources.ResourceLoader.Load("JPK_V7M-1-_V1-2E.xml"));
+            return file;
+        }
+
+        private static XmlElement Element(string file, string name)
+        {
+            XmlDocument document = new XmlDocument();
+            document.Load(file);
+            return (XmlElement)document.GetElementsByTagName(name)[0];
+        }
+
+        [Fact]
+        public void SendWithTestCertificateThenStatus()
+        {
+            string output = folder + "out.xml";
+            using (var send = new JPKSendClass())
+            {
+                Assert.True(send.Upload(true, Sample(), SignMethod.QualifiedCertificate, "", "", output, true, false, folder, false));
+            }
+            XmlElement uploadStatus = Element(output, "UploadStatus");
+            Assert.Equal("ok", uploadStatus.GetAttribute("status"));
+            string reference = uploadStatus.GetAttribute("referenceNumber");
+            Assert.NotEmpty(reference);
+
+            using (var status = new JPKSendClass())
+            {
+                Assert.True(status.Status(true, reference, folder + "status.xml", "", SignMethod.QualifiedCertificate, false));
+            }
+            Assert.Equal("200", Element(folder + "status.xml", "Status").GetAttribute("code"));
+            Assert.Contains(reference, Element(folder + "status.xml", "Status").GetAttribute("upo"));
+        }
+
+        [Fact]
+        public void MikroSendWithAuthorisationData()
+        {
+            string data = folder + "auth.xml";
+            File.WriteAllText(data, "<DaneAutoryzujace xmlns=\"http://e-deklaracje.mf.gov.pl/Repozytorium/Definicje/Podpis/\">" +
+                "<NIP>5260250274</NIP><ImiePierwsze>Jan</ImiePierwsze><Nazwisko>Kowalski</Nazwisko>" +
+                "<DataUrodzenia>1980-01-01</DataUrodzenia><Kwota>1000.00</Kwota></DaneAutoryzujace>");
+            string output = folder + "out.xml";
+            using (var send = new JPKSendClass())
+            {
+                Assert.True(send.Upload(true, Sample(), SignMethod.MICRO, "", data, output, false, false, folder, false));
+            }
+            Assert.Equal("ok", Element(output, "UploadStatus").GetAttribute("status"));
+            Assert.NotEmpty(Element(output, "AuthData").InnerText);
+            Assert.Null(Element(output, "Signature"));
+        }
+
+        [Fact]
+        public void JpkWithoutHeaderIsNotSent()
+        {
+            string input = folder + "bad.xml";
+            File.WriteAllText(input, "<JPK xmlns=\"http://crd.gov.pl/wzor/2020/05/08/9393/\"><Podmiot1/></JPK>");
+            string output = folder + "out.xml";
+            string log = Environment.GetEnvironmentVariable("MF_STUB_LOG");
+            long before = new FileInfo(log).Length;
+
+            using (var dialogs = new Dialogs())
+            using (var send = new JPKSendClass())
+            {
+                Assert.False(send.Upload(true, input, SignMethod.QualifiedCertificate, "", "", output, true, false, folder, false));
+                Assert.Contains(dialogs.Texts, text => text.Contains("Nie znaleziono elementu opisującego kod formularza JPK."));
+            }
+            XmlElement uploadStatus = Element(output, "UploadStatus");
+            Assert.Equal("not signed", uploadStatus.GetAttribute("status"));
+            Assert.Equal(before, new FileInfo(log).Length);
+        }
+    }
+}
