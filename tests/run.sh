@@ -17,7 +17,7 @@ export MF_STUB_LOG="$work/mf.log"
 : > "$MF_STUB_LOG"
 python3 stubs/mf_server.py --port "$port" --log "$MF_STUB_LOG" >"$work/mf.out" 2>&1 & pids+=($!)
 for _ in $(seq 50); do grep -q listening "$work/mf.out" && break; sleep 0.2; done
-export http_proxy="http://127.0.0.1:$port" MONO_IOMAP=all
+export http_proxy="http://127.0.0.1:$port" MONO_IOMAP=all MONO_BROWSER_ENGINE=webkit
 
 packages=$(dotnet nuget locals global-packages --list | sed 's/^[^:]*: *//')
 mono "$packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe" tests/bin/Debug/net48/Tests.dll -parallel none | tee "$work/result"
