@@ -1,5 +1,4 @@
 using System;
-using System.Reflection;
 using BelriZo;
 using Xunit;
 
@@ -50,11 +49,11 @@ namespace Tests
         [InlineData("-service")]
         public void WrongUsageIsRefused(params string[] argv)
         {
-            MethodInfo parse = typeof(Program).GetMethod("ParseArguments", BindingFlags.NonPublic | BindingFlags.Static);
-            Assert.ThrowsAny<Exception>(() => parse.Invoke(null, new object[] { argv }));
-
-            Arguments service = (Arguments)parse.Invoke(null, new object[] { new[] { "-service", "-input", "dir" } });
-            Assert.True(service.ServiceMode);
+            using (Dialogs dialogs = new Dialogs())
+            {
+                Program.Main(argv);
+                Assert.Equal(new[] { "Nieprawidłowe użycie" }, dialogs.Texts);
+            }
         }
     }
 }

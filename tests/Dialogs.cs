@@ -7,15 +7,16 @@ using System.Windows.Forms;
 namespace Tests
 {
     /// <summary>
-    /// Closes the message boxes the program shows while a test runs and keeps their texts.
+    /// Answers the message boxes the program shows while a test runs and keeps their texts.
     /// </summary>
     public sealed class Dialogs : IDisposable
     {
         public readonly List<string> Texts = new List<string>();
         private volatile bool running = true;
         private readonly Thread thread;
+        private readonly List<Form> answered = new List<Form>();
 
-        public Dialogs()
+        public Dialogs(DialogResult answer = DialogResult.OK)
         {
             thread = new Thread(() =>
             {
@@ -33,10 +34,11 @@ namespace Tests
                     foreach (Form form in forms)
                     {
                         FieldInfo text = form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
-                        if (text != null && form.IsHandleCreated && form.Visible)
+                        if (text != null && form.IsHandleCreated && form.Visible && !answered.Contains(form))
                         {
+                            answered.Add(form);
                             lock (Texts) Texts.Add((string)text.GetValue(form));
-                            form.BeginInvoke(new MethodInvoker(form.Close));
+                            form.BeginInvoke(new MethodInvoker(delegate { form.DialogResult = answer; }));
                         }
                     }
                 }

@@ -1,6 +1,7 @@
 extern alias jpk;
 using System;
 using System.IO;
+using System.Windows.Forms;
 using System.Xml;
 using jpk::XAdES;
 using Xunit;
@@ -55,6 +56,50 @@ namespace Tests
             }
             Assert.Equal("200", Element(folder + "status.xml", "Status").GetAttribute("code"));
             Assert.Contains(reference, Element(folder + "status.xml", "Status").GetAttribute("upo"));
+        }
+
+        [Fact]
+        public void ResumeResendsTheSignedInitUploadAsDuplicate()
+        {
+            string input = Sample(), first = folder + "first.xml", second = folder + "second.xml", request = folder + "request.xml";
+            using (var send = new JPKSendClass())
+            {
+                Assert.True(send.Upload(true, input, SignMethod.QualifiedCertificate, "", "", first, true, false, folder, false));
+            }
+            File.WriteAllText(request, Element(first, "JPKSendRequest").FirstChild.OuterXml);
+
+            using (var dialogs = new Dialogs(DialogResult.Yes))
+            using (var send = new JPKSendClass())
+            {
+                Assert.False(send.Upload(true, input, SignMethod.QualifiedCertificate, request, "", second, true, false, folder, false));
+                Assert.Contains(dialogs.Texts, text => text.StartsWith("Plik został już wcześniej podpisany"));
+                Assert.Contains(dialogs.Texts, text => text.StartsWith("Przesłano duplikat"));
+            }
+            XmlElement uploadStatus = Element(second, "UploadStatus");
+            Assert.Equal("duplicate", uploadStatus.GetAttribute("status"));
+            Assert.Equal(Element(first, "UploadStatus").GetAttribute("referenceNumber"), uploadStatus.GetAttribute("referenceNumber"));
+            Assert.Null(Element(second, "CreatedInitUploadMessage"));
+        }
+
+        [Fact]
+        public void DiagnosticRunSendsTheSampleAndAsksItsStatus()
+        {
+            string current = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = folder;
+            try
+            {
+                using (var dialogs = new Dialogs())
+                {
+                    Assert.Equal(0, jpk::JPKSend.Program.Main());
+                    Assert.Contains(dialogs.Texts, text => text.Contains("upload:     zakończono pomyślnie") && text.Contains("status:     zakończono pomyślnie"));
+                }
+            }
+            finally
+            {
+                Environment.CurrentDirectory = current;
+            }
+            Assert.Equal("ok", Element(folder + "DiagOut.xml", "UploadStatus").GetAttribute("status"));
+            Assert.Equal("200", Element(folder + "DiagStatusOut.xml", "Status").GetAttribute("code"));
         }
 
         [Fact]

@@ -9,8 +9,9 @@ work=$(mktemp -d)
 pids=()
 trap 'kill "${pids[@]}" 2>/dev/null; rm -rf "$work"' EXIT
 if [ -z "${DISPLAY:-}" ]; then
-  Xvfb :97 -screen 0 1280x1024x24 >/dev/null 2>&1 & pids+=($!)
-  export DISPLAY=:97
+  Xvfb -displayfd 3 -screen 0 1280x1024x24 3>"$work/display" >/dev/null 2>&1 & pids+=($!)
+  for _ in $(seq 50); do [ -s "$work/display" ] && break; sleep 0.2; done
+  export DISPLAY=":$(cat "$work/display")"
 fi
 port=${MF_STUB_PORT:-18765}
 export MF_STUB_LOG="$work/mf.log"

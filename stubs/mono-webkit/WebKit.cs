@@ -150,7 +150,7 @@ namespace Mono.WebKit
             {
                 throw No();
             }
-            Click(Current.Node);
+            ClickElement(Current.Node);
             return null;
         }
 
@@ -158,7 +158,7 @@ namespace Mono.WebKit
         /// A link navigates; a form's button sends the form and its answer replaces this document in
         /// place, with no load events.
         /// </summary>
-        private void Click(XmlElement element)
+        private void ClickElement(XmlElement element)
         {
             if (element.HasAttribute("disabled"))
             {
