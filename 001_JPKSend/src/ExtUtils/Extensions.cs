@@ -5,8 +5,6 @@ namespace ExtUtils
 {
     public static class Extensions
     {
-        private static bool proxyForced = false;
-
         /// <summary>
         /// Web requests go through the system's default proxy with the user's default credentials.
         /// </summary>
@@ -15,16 +13,14 @@ namespace ExtUtils
             IWebProxy proxy = WebRequest.GetSystemWebProxy();
             proxy.Credentials = CredentialCache.DefaultCredentials;
             WebRequest.DefaultWebProxy = proxy;
-            proxyForced = true;
         }
 
+        /// <summary>
+        /// The default proxy carries the credentials ForceProxy set.
+        /// </summary>
         public static void InjectProxy(this HttpWebRequest request)
         {
             request.Proxy = WebRequest.DefaultWebProxy;
-            if (proxyForced && request.Proxy != null)
-            {
-                request.Proxy.Credentials = CredentialCache.DefaultCredentials;
-            }
         }
 
         public static void Log()

@@ -35,7 +35,6 @@ namespace ExtUtils
         {
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
             request.Method = method;
-            request.InjectProxy();
             if (body != null)
             {
                 request.ContentType = contentType;
