@@ -1,6 +1,7 @@
 extern alias jpk;
 using System;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using System.Xml;
 using jpk::XAdES;
@@ -13,7 +14,7 @@ namespace Tests
     /// JPKSend's send and status jobs against the MF stand-in (stubs/mf_server.py), reached through
     /// the http_proxy setting that tests/run.sh gives.
     /// </summary>
-    public class SendTests
+    public class SendTests : IDisposable
     {
         private readonly string folder = Path.Combine(Path.GetTempPath(), "jpksend-" + Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
 
@@ -21,6 +22,11 @@ namespace Tests
         {
             Directory.CreateDirectory(folder);
             jpk::ExtUtils.WebRequestUtils.ReadyServicePoint();
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(folder, true);
         }
 
         private string Sample()
@@ -56,6 +62,36 @@ namespace Tests
             }
             Assert.Equal("200", Element(folder + "status.xml", "Status").GetAttribute("code"));
             Assert.Contains(reference, Element(folder + "status.xml", "Status").GetAttribute("upo"));
+        }
+
+        [Fact]
+        public void JpkWhoseZipIsOver60MiBIsSentInTwoParts()
+        {
+            string sample = jpk::JPKSend.Resources.ResourceLoader.Load("JPK_V7M-1-_V1-2E.xml");
+            int rows = sample.IndexOf("<SprzedazCtrl>");
+            string input = folder + "big.xml", output = folder + "out.xml";
+            Random random = new Random();
+            byte[] noise = new byte[800];
+            using (StreamWriter writer = new StreamWriter(input))
+            {
+                writer.Write(sample.Substring(0, rows));
+                for (int row = 2; row < 90000; row++)
+                {
+                    random.NextBytes(noise);
+                    writer.Write("<SprzedazWiersz><LpSprzedazy>{0}</LpSprzedazy><NazwaKontrahenta>{1}</NazwaKontrahenta></SprzedazWiersz>", row, Convert.ToBase64String(noise));
+                }
+                writer.Write(sample.Substring(rows));
+            }
+
+            using (new Dialogs())
+            using (var send = new JPKSendClass())
+            {
+                Assert.True(send.Upload(true, input, SignMethod.QualifiedCertificate, "", "", output, true, false, folder, false));
+            }
+            XmlElement uploadStatus = Element(output, "UploadStatus");
+            Assert.Equal("ok", uploadStatus.GetAttribute("status"));
+            string stored = "\"PUT /" + uploadStatus.GetAttribute("referenceNumber") + "/";
+            Assert.Equal(2, File.ReadAllLines(Environment.GetEnvironmentVariable("MF_STUB_LOG")).Count(line => line.Contains(stored) && line.Contains("\" 201 ")));
         }
 
         [Fact]

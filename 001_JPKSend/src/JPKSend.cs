@@ -1343,24 +1343,24 @@ namespace JPKSend {
                 else {
                     jpkReferenceNumber = jsonXmlResponse.XPathSelectElement("//ReferenceNumber").Value;
 
-                    foreach (XElement jsonFile in jsonXmlResponse.XPathSelectElement("//RequestToUploadFileList").Descendants()) {
-                        string jsonFileName = jsonFile.XPathSelectElement("//FileName").Value;
+                    foreach (XElement jsonFile in jsonXmlResponse.XPathSelectElement("//RequestToUploadFileList").Elements()) {
+                        string jsonFileName = jsonFile.XPathSelectElement("FileName").Value;
 
                         foreach (JPKDocumentPart part in jpkDocumentParts) {
                             if (part.EncryptedFileName == jsonFileName) {
-                                part.BlobName = jsonFile.XPathSelectElement("//BlobName").Value;
-                                part.UrlToSend = jsonFile.XPathSelectElement("//Url").Value;
+                                part.BlobName = jsonFile.XPathSelectElement("BlobName").Value;
+                                part.UrlToSend = jsonFile.XPathSelectElement("Url").Value;
 
                                 //HTTP HEADERS
-                                foreach (XElement jsonFileHeader in jsonFile.XPathSelectElement("//HeaderList").Descendants()) {
-                                    if (jsonFileHeader.XPathSelectElement("//Key").Value == "Content-MD5") {
-                                        if (jsonFileHeader.XPathSelectElement("//Value").Value != part.EncryptedMd5ChecksumBase64) {
+                                foreach (XElement jsonFileHeader in jsonFile.XPathSelectElement("HeaderList").Elements()) {
+                                    if (jsonFileHeader.XPathSelectElement("Key").Value == "Content-MD5") {
+                                        if (jsonFileHeader.XPathSelectElement("Value").Value != part.EncryptedMd5ChecksumBase64) {
                                             errorMessage = "Błędna suma MD5 w odpowiedzi wiadomość inicjujacą transmisję";
                                             isOK = false;
                                         }
                                     }
-                                    else if (jsonFileHeader.XPathSelectElement("//Key").Value == "x-ms-blob-type") {
-                                        if (jsonFileHeader.XPathSelectElement("//Value").Value != "BlockBlob") {
+                                    else if (jsonFileHeader.XPathSelectElement("Key").Value == "x-ms-blob-type") {
+                                        if (jsonFileHeader.XPathSelectElement("Value").Value != "BlockBlob") {
                                             errorMessage = "Błędny typ bloba w odpowiedzi na wiadomość inicjujacą transmisję.";
                                             isOK = false;
                                         }
