@@ -93,8 +93,21 @@ namespace Mono.WebKit
         public void Go(int index) => throw Node.No();
         public void Go(int index, bool relative) => throw Node.No();
         public void Home() => throw Node.No();
-        public void Reload() => throw Node.No();
-        public void Reload(ReloadOption option) => throw Node.No();
+
+        /// <summary>
+        /// Fetches the current document's URL again, like Go; Mono calls it whenever the control's
+        /// Enabled changes (a modal dialog opens).
+        /// </summary>
+        public void Reload()
+        {
+            if (document != null)
+            {
+                Go(document.Url);
+            }
+        }
+
+        public void Reload(ReloadOption option) => Reload();
+
         public void Stop() => throw Node.No();
         public bool CanGoBack => false;
         public bool CanGoForward => false;
