@@ -34,7 +34,7 @@ namespace BelriZo
             this.label.TextAlign = ContentAlignment.MiddleCenter;
             this.label.Text = text;
 
-            this.cancelButton.Location = new Point(122, 76 + additionalHeight);
+            this.cancelButton.Left = 122;
             this.cancelButton.Size = new Size(76, 24);
             this.cancelButton.Text = "Anuluj";
             this.cancelButton.Visible = false;
@@ -106,6 +106,13 @@ namespace BelriZo
         {
             base.OnShown(e);
             this.cancelButton.Visible = onCancel != null;
+            if (onCancel != null)
+            {
+                // The client area is known only now (under Mono without a window manager it is
+                // smaller than asked for): the button goes to its bottom, the label above it.
+                this.cancelButton.Top = this.ClientSize.Height - this.cancelButton.Height - 6;
+                this.label.Height = this.cancelButton.Top - this.label.Top;
+            }
             if (closeRequested)
             {
                 Close();

@@ -1,0 +1,62 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using BelriZo;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// BelriZo's client beside its service. Mono keeps named mutexes inside one process, so the
+    /// service's Program.Main runs here in an application domain of its own (its own WinForms), with
+    /// a copy of sleep named Mk.exe for the main application.
+    /// </summary>
+    public class ClientTests
+    {
+        [Fact]
+        public void SeriesWaitIsCancelledWithTheButtonAndGivesThePartialSeries()
+        {
+            string work = Path.Combine(Path.GetTempPath(), "belrizo-" + Guid.NewGuid().ToString("N")), input = Path.Combine(work, "in");
+            string seriesFile = Path.Combine(work, "series.xml"), output = Path.Combine(work, "series.out");
+            Directory.CreateDirectory(input);
+            RequestSeries series = new RequestSeries();
+            for (int i = 0; i < 60; i++)
+            {
+                series.elements.Add(new RequestSeries.Element { Nip = "5260250274" });
+            }
+            File.WriteAllText(seriesFile, Utils.SerializeToString(series));
+            File.Copy("/bin/sleep", Path.Combine(work, "Mk.exe"));
+            Process main = Process.Start(new ProcessStartInfo(Path.Combine(work, "Mk.exe"), "infinity") { UseShellExecute = false });
+            string baseDirectory = AppDomain.CurrentDomain.BaseDirectory;
+            Thread service = new Thread(() => AppDomain.CreateDomain("service", null, new AppDomainSetup { ApplicationBase = baseDirectory })
+                .ExecuteAssembly(Path.Combine(baseDirectory, "BelriZo.exe"), new[] { "-service", "-input", input, "-raport", input }));
+            service.Start();
+            try
+            {
+                // the service holds its mutex once it has begun its log
+                WaitFor(Path.Combine(input, "pp_service.log"));
+                // a click where the dialog shows its cancel button, 5 s after it appears
+                Process.Start(new ProcessStartInfo("timeout", "60 xdotool search --sync --onlyvisible --name ^Anuluj$ sleep 5 mousemove --window %1 38 12 click 1") { UseShellExecute = false });
+                using (new Dialogs())
+                {
+                    Program.Main(new[] { "-multiple", seriesFile, "-output", output, "-input", input });
+                }
+
+                WaitFor(output);
+                Assert.InRange(Utils.DeSerialize<ResponseSeries>(File.ReadAllText(output)).elements.Count, 1, 59);
+            }
+            finally
+            {
+                main.Kill();
+                service.Join(10000);
+                Directory.Delete(work, true);
+            }
+        }
+
+        private static void WaitFor(string file)
+        {
+            for (int i = 0; i < 50 && !File.Exists(file); i++) Thread.Sleep(200);
+        }
+    }
+}
