@@ -7,7 +7,8 @@ using System.Windows.Forms;
 namespace Tests
 {
     /// <summary>
-    /// Answers the message boxes the program shows while a test runs and keeps their texts.
+    /// Answers the message boxes the program shows while a test runs and keeps their texts; file
+    /// dialogs are cancelled, their titles kept.
     /// </summary>
     public sealed class Dialogs : IDisposable
     {
@@ -34,11 +35,14 @@ namespace Tests
                     foreach (Form form in forms)
                     {
                         FieldInfo text = form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
-                        if (text != null && form.IsHandleCreated && form.Visible && !answered.Contains(form))
+                        bool fileDialog = form.GetType().FullName == "System.Windows.Forms.CommonDialog+DialogForm";
+                        if ((text != null || fileDialog) && form.IsHandleCreated && form.Visible && !answered.Contains(form))
                         {
                             answered.Add(form);
-                            lock (Texts) Texts.Add((string)text.GetValue(form));
-                            form.BeginInvoke(new MethodInvoker(delegate { form.DialogResult = answer; }));
+                            lock (Texts) Texts.Add(fileDialog ? form.Text : (string)text.GetValue(form));
+                            // Mono's file dialog fills its folder list from a thread of its own first
+                            if (fileDialog) Thread.Sleep(1000);
+                            form.BeginInvoke(new MethodInvoker(delegate { form.DialogResult = fileDialog ? DialogResult.Cancel : answer; }));
                         }
                     }
                 }

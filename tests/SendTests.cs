@@ -2,6 +2,8 @@ extern alias jpk;
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
 using jpk::XAdES;
@@ -64,12 +66,14 @@ namespace Tests
             Assert.Contains(reference, Element(folder + "status.xml", "Status").GetAttribute("upo"));
         }
 
-        [Fact]
-        public void JpkWhoseZipIsOver60MiBIsSentInTwoParts()
+        /// <summary>
+        /// The sample with rows of random text: its zip is over 60 MiB.
+        /// </summary>
+        private string BigSample()
         {
             string sample = jpk::JPKSend.Resources.ResourceLoader.Load("JPK_V7M-1-_V1-2E.xml");
             int rows = sample.IndexOf("<SprzedazCtrl>");
-            string input = folder + "big.xml", output = folder + "out.xml";
+            string input = folder + "big.xml";
             Random random = new Random();
             byte[] noise = new byte[800];
             using (StreamWriter writer = new StreamWriter(input))
@@ -82,16 +86,94 @@ namespace Tests
                 }
                 writer.Write(sample.Substring(rows));
             }
+            return input;
+        }
 
+        /// <summary>
+        /// The send written to output succeeded, and the blob storage took exactly two parts for it.
+        /// </summary>
+        private static void AssertSentInTwoParts(string output)
+        {
+            XmlElement uploadStatus = Element(output, "UploadStatus");
+            Assert.Equal("ok", uploadStatus.GetAttribute("status"));
+            string stored = "\"PUT /" + uploadStatus.GetAttribute("referenceNumber") + "/";
+            Assert.Equal(2, File.ReadAllLines(Environment.GetEnvironmentVariable("MF_STUB_LOG")).Count(line => line.Contains(stored) && line.Contains("\" 201 ")));
+        }
+
+        [Fact]
+        public void JpkWhoseZipIsOver60MiBIsSentInTwoParts()
+        {
+            string input = BigSample(), output = folder + "out.xml";
             using (new Dialogs())
             using (var send = new JPKSendClass())
             {
                 Assert.True(send.Upload(true, input, SignMethod.QualifiedCertificate, "", "", output, true, false, folder, false));
             }
-            XmlElement uploadStatus = Element(output, "UploadStatus");
-            Assert.Equal("ok", uploadStatus.GetAttribute("status"));
-            string stored = "\"PUT /" + uploadStatus.GetAttribute("referenceNumber") + "/";
-            Assert.Equal(2, File.ReadAllLines(Environment.GetEnvironmentVariable("MF_STUB_LOG")).Count(line => line.Contains(stored) && line.Contains("\" 201 ")));
+            AssertSentInTwoParts(output);
+        }
+
+        [Fact]
+        public void SendOver60MiBThatFoundNoGatewayIsResumedWithBothParts()
+        {
+            string input = BigSample(), first = folder + "first.xml", second = folder + "second.xml", request = folder + "request.xml";
+            IWebProxy proxy = WebRequest.DefaultWebProxy;
+            WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:9");
+            try
+            {
+                using (new Dialogs())
+                using (var send = new JPKSendClass())
+                {
+                    Assert.False(send.Upload(true, input, SignMethod.QualifiedCertificate, "", "", first, true, false, folder, false));
+                }
+            }
+            finally
+            {
+                WebRequest.DefaultWebProxy = proxy;
+            }
+            File.WriteAllText(request, Element(first, "JPKSendRequest").FirstChild.OuterXml);
+
+            using (new Dialogs(DialogResult.Yes))
+            using (var send = new JPKSendClass())
+            {
+                Assert.True(send.Upload(true, input, SignMethod.QualifiedCertificate, request, "", second, true, false, folder, false));
+            }
+            AssertSentInTwoParts(second);
+        }
+
+        [Fact]
+        public void CancelledExternalSigningEndsTheSendUnsigned()
+        {
+            string input = Sample(), output = folder + "out.xml";
+            // in an application domain of its own (its own WinForms), so that a signing that never
+            // ends can be given up
+            AppDomain domain = AppDomain.CreateDomain("send", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory });
+            domain.SetData("args", new[] { "-external", "-temp", folder, input, output });
+            Thread send = new Thread(() => domain.DoCallBack(MainWithDialogs)) { IsBackground = true };
+            send.Start();
+            Assert.True(send.Join(30000));
+            Assert.Equal(1, domain.GetData("exit"));
+            AppDomain.Unload(domain);
+            Assert.Equal("not signed", Element(output, "UploadStatus").GetAttribute("status"));
+        }
+
+        private static void MainWithDialogs()
+        {
+            using (new Dialogs())
+            {
+                AppDomain.CurrentDomain.SetData("exit", jpk::JPKSend.Program.Main((string[])AppDomain.CurrentDomain.GetData("args")));
+            }
+        }
+
+        [Fact]
+        public void StatusFromTheCommandLineEndsWithExitCode1WhenItFails()
+        {
+            using (var dialogs = new Dialogs())
+            {
+                Assert.Equal(0, jpk::JPKSend.Program.Main("-status", "0", folder + "status.xml"));
+                Assert.Equal(1, jpk::JPKSend.Program.Main("-status", "0", folder + "none" + Path.DirectorySeparatorChar + "status.xml"));
+                Assert.Equal(new[] { "Wystąpił problem podczas pobierania statusu JPK." }, dialogs.Texts);
+            }
+            Assert.Equal("300", Element(folder + "status.xml", "Status").GetAttribute("code"));
         }
 
         [Fact]

@@ -230,7 +230,9 @@ namespace JPKSend {
                         OpenFileDialog openFileDialog = new OpenFileDialog();
                         openFileDialog.Filter = "Dokument XML|*.xml|Wszystkie pliki|*.*";
                         openFileDialog.Title = "Wczytaj podpisany plik metadanych";
-                        openFileDialog.ShowDialog(new Form { WindowState = FormWindowState.Maximized, TopMost = true, TopLevel = true });
+                        using (Form owner = new Form { WindowState = FormWindowState.Maximized, TopMost = true, TopLevel = true }) {
+                            openFileDialog.ShowDialog(owner);
+                        }
                         if (openFileDialog.FileName != "") {
                             try {
                                 XmlDocument signed = new XmlDocument();
@@ -512,7 +514,7 @@ namespace JPKSend {
                         jpkDocumentParts = new List<JPKDocumentPart>();
                         for (int i = 0; i < documentPartAttrList.Count; i++) {
                             jpkDocumentParts.Add(new JPKDocumentPart {
-                                Index = i,
+                                Index = i + 1,
                                 EncryptedFileName = documentPartAttrList[i].EncryptedFileName,
                                 EncryptedFilePath = documentPartAttrList[i].EncryptedFilePath,
                                 EncryptedContentLength = documentPartAttrList[i].EncryptedContentLength,
@@ -1233,7 +1235,7 @@ namespace JPKSend {
                     Log.Add(e, "sign");
                     errorMessage = "Nie udało się podpisać wiadomości inicjującej transmisję.";
                     isOK = false;
-                    powtarzaj = true;
+                    powtarzaj = false;
                 }
             } while (powtarzaj);
         }
@@ -1524,7 +1526,7 @@ namespace JPKSend {
                     msg += "\"" + part.BlobName + "\"";
                 }
 
-                msg += "],";
+                msg += "]";
                 msg += "}";
                 string zwrotka = WebRequestUtils.PostJson(useTestURLs ? testWebRequestURLs[2] : prodWebRequestURLs[2], msg);
                 if (zwrotka != null) {
@@ -1827,7 +1829,9 @@ namespace JPKSend {
 
                 bw.RunWorkerAsync();
                 
-                waitForm.ShowDialog(new Form { WindowState = FormWindowState.Maximized, TopMost = true, TopLevel = true });
+                using (Form owner = new Form { WindowState = FormWindowState.Maximized, TopMost = true, TopLevel = true }) {
+                    waitForm.ShowDialog(owner);
+                }
             }
             catch (Exception e) {
                 Log.Add(e);
@@ -1838,6 +1842,12 @@ namespace JPKSend {
         private void EndAsync(object sender, RunWorkerCompletedEventArgs e) {
             if (bwWaitForm != null) {
                 bwWaitForm.CancelAsync();
+            }
+
+            if (e.Error != null) {
+                Log.Add(e.Error, "async");
+                errorMessage = e.Error.Message;
+                isOK = false;
             }
 
             waitForm.ForceClose();

@@ -159,9 +159,11 @@ namespace JPKSend
 							}
 						}
 				}
-				catch
+				catch ( Exception e )
 				{
+					Log.Add( e );
 					MessageBox.Show( "Wystąpił problem podczas pobierania statusu JPK.", "Niepowodzenie", MessageBoxButtons.OK, MessageBoxIcon.Warning );
+					ret = 1;
 				}
 			}
 			else

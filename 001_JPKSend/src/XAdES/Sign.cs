@@ -53,10 +53,17 @@ namespace XAdES
             return new SignedDocument(SignXades(objectId, signatureId, signedPropertiesId, signatureValueId, certificate));
         }
 
+        /// <summary>
+        /// Throws when the user picks no signed file.
+        /// </summary>
         public void LoadDocumentSignedWithExternal(ExternalSignData externalSignData)
         {
             content.Save(externalSignData.FileName);
             externalSignData.SignedDocumentRaw = LoadSignedFile(externalSignData.FileName);
+            if (externalSignData.SignedDocumentRaw == null)
+            {
+                throw new OperationCanceledException("Nie wskazano podpisanego pliku.");
+            }
         }
 
         private XmlDocument SignXades(string objectId, string signatureId, string signedPropertiesId, string signatureValueId,
