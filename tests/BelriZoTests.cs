@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using BelriZo;
 using Xunit;
 
@@ -41,6 +42,33 @@ namespace Tests
             Assert.Contains("<VatCzynny>true</VatCzynny>", text);
             Assert.Contains("<Błąd>brak</Błąd>", text);
             Assert.Contains("<Nip>5260250274</Nip>", text);
+        }
+
+        [Fact]
+        public void StoppedServiceIsNoLongerSeenRunning()
+        {
+            using (Service service = new Service())
+            {
+                Assert.True(service.Start());
+                Assert.True(SeenRunningByAnotherThread());
+                service.Stop();
+                Assert.False(SeenRunningByAnotherThread());
+            }
+        }
+
+        private static bool SeenRunningByAnotherThread()
+        {
+            bool running = false;
+            Thread client = new Thread(() =>
+            {
+                using (Service other = new Service())
+                {
+                    running = other.IsRunning;
+                }
+            });
+            client.Start();
+            client.Join();
+            return running;
         }
 
         [Theory]

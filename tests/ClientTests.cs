@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using BelriZo;
 using Xunit;
@@ -50,6 +51,52 @@ namespace Tests
             {
                 main.Kill();
                 service.Join(10000);
+                Log.Prepare(false);
+                Directory.Delete(work, true);
+            }
+        }
+
+        [Fact]
+        public void SeriesWaitGoesOnPastAProgressFileNotYetWritten()
+        {
+            string work = Path.Combine(Path.GetTempPath(), "belrizo-" + Guid.NewGuid().ToString("N"));
+            string seriesFile = Path.Combine(work, "series.xml"), output = Path.Combine(work, "series.out");
+            Directory.CreateDirectory(work);
+            RequestSeries series = new RequestSeries();
+            series.elements.Add(new RequestSeries.Element { Nip = "5260250274" });
+            File.WriteAllText(seriesFile, Utils.SerializeToString(series));
+            // in place of the service: it holds the service's mutex, creates the progress file and
+            // writes the answer 3 s later
+            Thread service = new Thread(() =>
+            {
+                using (Service running = new Service())
+                {
+                    running.Start();
+                    string request = null;
+                    for (int i = 0; i < 100 && request == null; i++)
+                    {
+                        Thread.Sleep(200);
+                        request = Directory.GetFiles(work, "series*.xml").FirstOrDefault(file => file != seriesFile);
+                    }
+                    Thread.Sleep(500);
+                    RequestSeries asked = Utils.DeSerialize<RequestSeries>(File.ReadAllText(request));
+                    File.WriteAllText(asked.Progress, "");
+                    Thread.Sleep(3000);
+                    File.WriteAllText(asked.Output, Utils.SerializeToString(new ResponseSeries()));
+                    running.Stop();
+                }
+            });
+            service.Start();
+            try
+            {
+                Program.Main(new[] { "-multiple", seriesFile, "-output", output, "-input", work });
+
+                Assert.True(File.Exists(output));
+            }
+            finally
+            {
+                service.Join(10000);
+                Log.Prepare(false);
                 Directory.Delete(work, true);
             }
         }

@@ -14,7 +14,10 @@ namespace Tests
     {
         private readonly string input = Path.Combine(Path.GetTempPath(), "belrizo-" + Guid.NewGuid().ToString("N"));
 
-        private string Serve(object request, string output)
+        /// <summary>
+        /// Runs the service until output is written; onPage, when given, sees each page it loads.
+        /// </summary>
+        private string Serve(object request, string output, Action<HtmlDocument> onPage = null)
         {
             Directory.CreateDirectory(input);
             File.WriteAllText(Path.Combine(input, "request.xml"), request is Request single ? Utils.SerializeToString(single) : Utils.SerializeToString((RequestSeries)request));
@@ -24,6 +27,10 @@ namespace Tests
                 using (MainForm form = new MainForm { SearchEngine = { Input = input } })
                 using (Timer timer = new Timer { Interval = 200 })
                 {
+                    if (onPage != null)
+                    {
+                        form.SearchEngine.WebBrowser.DocumentCompleted += delegate { onPage(form.SearchEngine.WebBrowser.Document); };
+                    }
                     DateTime start = DateTime.Now;
                     timer.Tick += delegate
                     {
@@ -49,6 +56,17 @@ namespace Tests
             Assert.True(response.IsActive);
             Assert.Equal("Podmiot o podanym identyfikatorze podatkowym NIP jest zarejestrowany jako podatnik VAT czynny", response.Text);
             Assert.Null(response.Error);
+        }
+
+        [Fact]
+        public void SingleRequestThatThePageNeverAnswersGetsTheTimeoutError()
+        {
+            string output = Path.Combine(input, "answer.out");
+            // the page's search button is disabled, so the search brings no answer
+            Response response = Utils.DeSerialize<Response>(Serve(new Request { Nip = "5260250274", Output = output }, output,
+                page => page.GetElementById("b-8")?.SetAttribute("disabled", "disabled")));
+
+            Assert.Equal("Wyczerpano limit czasu", response.Error);
         }
 
         [Fact]

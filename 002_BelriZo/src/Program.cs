@@ -69,9 +69,8 @@ namespace BelriZo
                     {
                         if ((TestBelriZo.TestService) || (TestBelriZo.Log))
                         {
-                            // The check is on Input, while the log path is built from RaportDir; a
-                            // null RaportDir gives a log name with only the file part.
-                            if (arguments.Input != "")
+                            // Without a report folder the log goes to the current folder.
+                            if (!String.IsNullOrEmpty(arguments.RaportDir))
                             {
                                 Log.Prepare(true, arguments.RaportDir + @"\" + @"pp_service.log");
                             }
@@ -98,8 +97,8 @@ namespace BelriZo
                     {
                         if ((TestBelriZo.TestProgram) || (TestBelriZo.Log))
                         {
-                            // RaportDir defaults to Output in ParseArguments, so the log lands
-                            // beside a path that may be a file name.
+                            // RaportDir defaults to the folder of Output in ParseArguments, so the
+                            // log lands beside the output file.
                             if (arguments.RaportDir != "")
                             {
                                 Log.Prepare(true, arguments.RaportDir + @"\" + @"pp_call.log");
@@ -222,9 +221,14 @@ namespace BelriZo
                                             {
                                                 string text = textReader.ReadToEnd();
                                                 Log.Add(text);
-                                                // Throws if the file is empty or holds anything but
-                                                // a whole number; the exception ends this worker.
-                                                readSoFar = Int32.Parse(text);
+                                                // A file that is empty or only partly written is
+                                                // read again on the next pass.
+                                                int read;
+                                                if (!Int32.TryParse(text, out read))
+                                                {
+                                                    continue;
+                                                }
+                                                readSoFar = read;
                                                 Log.Add("udpated readSoFar=" + readSoFar.ToString());
                                             }
                                             Log.Add("delete progress file");
@@ -326,7 +330,7 @@ namespace BelriZo
                 }
             if (arguments.RaportDir == null)
             {
-                arguments.RaportDir = arguments.Output;
+                arguments.RaportDir = Path.GetDirectoryName(arguments.Output);
             }
             // The client needs a tax number or a series file plus an output path; service mode
             // needs only Input.

@@ -30,7 +30,7 @@ namespace BelriZo
         public string PartialOutput { get; set; }
 
         /// <summary>
-        /// File whose whole content is the count processed so far, parsed with Int32.Parse by the
+        /// File whose whole content is the count processed so far, read as a whole number by the
         /// client.
         /// </summary>
         [XmlElement("PlikPostępu", Namespace = "")]

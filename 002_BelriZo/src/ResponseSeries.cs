@@ -19,7 +19,7 @@ namespace BelriZo
     /// </summary>
     [Serializable]
     [XmlRoot("OdpowiedźSeryjna")]
-    [System.Diagnostics.DebuggerDisplay("{IsActive} {Text}/{Error}")]
+    [System.Diagnostics.DebuggerDisplay("Elements = {elements.Count}")]
     public class ResponseSeries
     {
         [XmlArray("Elements")]

@@ -26,8 +26,7 @@ namespace BelriZo
         /// Reports whether the main application is running. Any other result makes timer_Tick raise
         /// TerminationRequired. If the process query throws once, the timer slows to 10 s and the
         /// check answers true. If it throws again while the interval is already 10 s, it answers
-        /// false. The interval is not set back to 200 ms afterwards, so the whole state machine
-        /// keeps ticking every 10 s from then on.
+        /// false. Once the main application is found again, the interval goes back to 200 ms.
         /// </summary>
         private bool IsMainProcessRuning
         {
@@ -35,18 +34,21 @@ namespace BelriZo
             {
                 try
                 {
-                    Process process = Process.GetProcessesByName("Mk").FirstOrDefault();
-                    // Both the process name and the module file name must match;
-                    // TestBelriZo.TestService keeps the engine alive without it.
-                    if ( process != null && process.MainModule.ModuleName.ToLower() == "mk.exe")
+                    using (Process process = Process.GetProcessesByName("Mk").FirstOrDefault())
                     {
-                        return true;
+                        // Both the process name and the module file name must match;
+                        // TestBelriZo.TestService keeps the engine alive without it.
+                        if ( process != null && process.MainModule.ModuleName.ToLower() == "mk.exe")
+                        {
+                            this.timer.Interval = 200;
+                            return true;
+                        }
+                        else if ( TestBelriZo.TestService )
+                        {
+                            return true;
+                        }
+                        else return false;
                     }
-                    else if ( TestBelriZo.TestService )
-                    {
-                        return true;
-                    }
-                    else return false;
                 }
                 catch
                 {
@@ -300,6 +302,8 @@ namespace BelriZo
 
             // webBrowser
             this.StartWebBrowser();
+            // the watcher's events come on the browser's thread, which owns the request lists
+            this.fileSystemWatcher.SynchronizingObject = this.webBrowser;
 
             // timer
             this.timer.Enabled = true;
@@ -663,7 +667,7 @@ namespace BelriZo
         private void OnStateSearchIssued()
         {
             // After 10 s without a response, a series records a timeout error for the current
-            // number; a single request moves on without writing a result.
+            // number; a single request is answered with that error and ended.
             if ((DateTime.Now - this.searchIssuedTime).TotalSeconds > 10)
             {
                 Log.Add("wyczerpano limit czasu");
@@ -678,6 +682,17 @@ namespace BelriZo
 
                     responseSeries.elements.Add(element);
                     Log.Add("> ready to clear form");
+                }
+                else if (this.request != null)
+                {
+                    Response response = new Response()
+                    {
+                        Error = "Wyczerpano limit czasu"
+                    };
+
+                    ReturnResponse(response);
+                    ResponseGenerated(this, new ResponseEventArgs(response));
+                    this.EndSearch();
                 }
                 this.state = State.ReadyToClearForm;
             }
@@ -762,6 +777,7 @@ namespace BelriZo
                 Log.Add("? reload");
                 this.ResetSearchEngine();
                 this.state = State.Reinitializing;
+                return;
             }
 
             // A new file is taken only while no series is running; the queue is first in, first

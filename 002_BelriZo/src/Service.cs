@@ -29,9 +29,9 @@ namespace BelriZo
 
         public Service()
         {
-                // Tries to take ownership at creation; other processes see it as running while
-                // this one holds it.
-                mutex = new Mutex(true, this.GetType().FullName );
+                // Ownership is taken only by Start, so that Stop leaves the mutex free; other
+                // processes see it as running while this one holds it.
+                mutex = new Mutex(false, this.GetType().FullName );
         }
 
         public bool Start()

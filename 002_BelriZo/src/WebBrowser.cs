@@ -174,7 +174,12 @@ namespace BelriZo
                 if (!IsPageOpened)
                 {
                     // Not yet on the check page: click the "Sprawdź podmiot w VAT" link if it
-                    // exists, otherwise reload the start page and wait for the next tick.
+                    // exists, otherwise reload the start page and wait for the next tick. While a
+                    // navigation is under way, it is left to finish.
+                    if (IsBusy)
+                    {
+                        return;
+                    }
                     foreach (HtmlElement a in Document.GetElementsByTagName("a"))
                     {
                         if (a.InnerText != null && a.InnerText.Trim() == "Sprawdź podmiot w VAT")
