@@ -78,6 +78,7 @@ namespace Tests
                         Thread.Sleep(200);
                         request = Directory.GetFiles(work, "series*.xml").FirstOrDefault(file => file != seriesFile);
                     }
+                    if (request == null) return;
                     Thread.Sleep(500);
                     RequestSeries asked = Utils.DeSerialize<RequestSeries>(File.ReadAllText(request));
                     File.WriteAllText(asked.Progress, "");
