@@ -35,7 +35,8 @@ namespace Tests
             service.Start();
             try
             {
-                // the service holds its mutex once it has begun its log
+                // the service's domain has started once it has begun its log (the client waits for
+                // its mutex)
                 WaitFor(Path.Combine(input, "pp_service.log"));
                 // a click where the dialog shows its cancel button, 5 s after it appears
                 Process.Start(new ProcessStartInfo("timeout", "60 xdotool search --sync --onlyvisible --name ^Anuluj$ sleep 5 mousemove --window %1 38 12 click 1") { UseShellExecute = false });
@@ -45,11 +46,14 @@ namespace Tests
                 }
 
                 WaitFor(output);
+                // the service ends when the main application stops, its answer written whole
+                main.Kill();
+                service.Join(10000);
                 Assert.InRange(Utils.DeSerialize<ResponseSeries>(File.ReadAllText(output)).elements.Count, 1, 59);
             }
             finally
             {
-                main.Kill();
+                if (!main.HasExited) main.Kill();
                 service.Join(10000);
                 Log.Prepare(false);
                 Directory.Delete(work, true);
