@@ -19,9 +19,9 @@ namespace JPKSend
     public static int Main( params string[] args )
     {
       bool tDiag = false;
-      bool tUseProductionURL = false;
       bool tUseTestCertificate = false;
-      bool tUseTestSourceFile = true;
+      bool tVerifyCertificate = false;
+      bool tUseTestURLs = true;
       bool tUseStatus = false;
 			bool tUseEsb = false;
       string ReferenceNumber = "";
@@ -52,16 +52,16 @@ namespace JPKSend
           }
           else if ( args[argIndex] == "-testCert" )
           {
-            tUseTestCertificate = false;
-            tUseProductionURL = true;
+            tVerifyCertificate = false;
+            tUseTestCertificate = true;
           }
           else if ( args[argIndex] == "-test" )
           {
-            tUseTestSourceFile = true;
+            tUseTestURLs = true;
           }
           else if ( args[argIndex] == "-prod" )
           {
-            tUseTestSourceFile = false;
+            tUseTestURLs = false;
           }
           else if ( args[argIndex] == "-status" )
           {
@@ -127,11 +127,11 @@ namespace JPKSend
 				{
 					tStatusOutFile = args[argIndex];
 				}
-				// Without an output file, status runs in diagnostic mode against the test source.
+				// Without an output file, status runs in diagnostic mode against the test gateway.
 				if ( args.Length == 0 || tStatusOutFile == "" )
 				{
 					tDiag = true;
-					tUseTestSourceFile = true;
+					tUseTestURLs = true;
 				}
 				if ( tDiag && tStatusOutFile == "" )
 				{
@@ -140,10 +140,9 @@ namespace JPKSend
 
 				// Logs go to the raporty folder when it exists in the working directory, otherwise
 				// straight into the working directory.
-				string logFileAlt = Directory.Exists( "raporty" ) ? "raporty\\" : "";
-				Log.Prepare( tDiag, $"{logFileAlt}jpkStatusDiag.log" );
-				string ver1 = "v4.6";
-				Log.Add( ver1 );
+				string logFolder = Directory.Exists( "raporty" ) ? "raporty\\" : "";
+				Log.Prepare( tDiag, $"{logFolder}jpkStatusDiag.log" );
+				Log.Add( "v4.6" );
 				ExtUtils.Extensions.Log();
 				Log.Add($"ESB: {tUseEsb}");
 				WebRequestUtils.ReadyServicePoint();
@@ -152,7 +151,7 @@ namespace JPKSend
 				{
 						using ( var jpkSend = new JPKSend() )
 						{
-							jpkSend.Status( tUseTestSourceFile, ReferenceNumber, tStatusOutFile, tSystemCode, tSigning, tUseEsb );
+							jpkSend.Status( tUseTestURLs, ReferenceNumber, tStatusOutFile, tSystemCode, tSigning, tUseEsb );
 							if ( ! jpkSend.GetIsOk() )
 							{
 								ret = 1;
@@ -182,7 +181,7 @@ namespace JPKSend
 				if ( args.Length == 0 || tInFile == "" )
 				{
 					tDiag = true;
-					tUseTestSourceFile = true;
+					tUseTestURLs = true;
 				}
 
 				// The default output name prefixes the input name, e.g. "a.xml" gives "out_a.xml".
@@ -195,20 +194,19 @@ namespace JPKSend
 				// the upload, also queries its status.
 				if ( tDiag && tInFile == "" )
 				{
-					tUseProductionURL = ! tUseTestCertificate;
+					tUseTestCertificate = ! tVerifyCertificate;
 					tUseStatus = true;
 					tInFile = "DiagIn.xml";
 					tStatusOutFile = "DiagOut.xml";
 					string sData = ResourceLoader.Load( "JPK_V7M-1-_V1-2E.xml" );
-					XmlDocument docAlt1 = new XmlDocument();
-					docAlt1.LoadXml( sData );
-					docAlt1.Save( tInFile );
+					XmlDocument sampleDocument = new XmlDocument();
+					sampleDocument.LoadXml( sData );
+					sampleDocument.Save( tInFile );
 				}
 
-				string logFile = Directory.Exists( "raporty" ) ? "raporty\\" : "";
-				Log.Prepare( tDiag, $"{logFile}jpkSendDiag.log" );
-				string ver = "v4.6";
-				Log.Add( ver );
+				string logFolder = Directory.Exists( "raporty" ) ? "raporty\\" : "";
+				Log.Prepare( tDiag, $"{logFolder}jpkSendDiag.log" );
+				Log.Add( "v4.6" );
 				ExtUtils.Extensions.Log();
 				Log.Add( "In: " + tInFile );
 				Log.Add( "Out: " + tStatusOutFile );
@@ -221,7 +219,7 @@ namespace JPKSend
 				{
 						using ( var jpkSend = new JPKSend() )
 						{
-							var uploadOk = jpkSend.Upload( tUseTestSourceFile, tInFile, tSigning, tResumeFile, tData, tStatusOutFile, tUseProductionURL, tUseTestCertificate, tTempPath, tUseEsb );
+							var uploadOk = jpkSend.Upload( tUseTestURLs, tInFile, tSigning, tResumeFile, tData, tStatusOutFile, tUseTestCertificate, tVerifyCertificate, tTempPath, tUseEsb );
 							if ( tUseStatus )
 							{
 								// The diagnostic status query uses the XAdES XML-DSig method in
@@ -233,7 +231,7 @@ namespace JPKSend
 								Log.Add( "status in diagnostic mode" );
 								// Status is attempted only after a successful upload, since it
 								// uses the reference number that upload produced.
-								bool statusOk = uploadOk && jpkSend.Status( tUseTestSourceFile, jpkSend.GetReferenceNumber(), "DiagStatusOut.xml", tSystemCode, tSigning, tUseEsb );
+								bool statusOk = uploadOk && jpkSend.Status( tUseTestURLs, jpkSend.GetReferenceNumber(), "DiagStatusOut.xml", tSystemCode, tSigning, tUseEsb );
 								MessageBox.Show(
 									"Diagnostyka wysyłki dokumentu JPK.\n" +
 									"\n" +
