@@ -348,32 +348,32 @@ namespace JPKSend {
         private void PrepareSendRequest() {
             if (outputDocument != null) {
                 XmlElement sendRequest = outputDocument.CreateElement("JPKSendRequest");
-                XmlElement sendRequestWilcza = outputDocument.CreateElement("JPKSendRequest");
-                sendRequestWilcza.SetAttribute("jpkDocumentFile", jpkDocumentFileName);
+                XmlElement innerSendRequest = outputDocument.CreateElement("JPKSendRequest");
+                innerSendRequest.SetAttribute("jpkDocumentFile", jpkDocumentFileName);
 
                 if (initUploadDocument != null) {
                     string initUploadFileName = tempDir + jpkDocumentFileName + "_InitUpload.xml";
                     initUploadDocument.Save(initUploadFileName);
-                    sendRequestWilcza.SetAttribute("initUploadFile", initUploadFileName);
+                    innerSendRequest.SetAttribute("initUploadFile", initUploadFileName);
                 }
                 if (initUploadSignedDocument != null) {
                     string initUploadSignedFileName = tempDir + jpkDocumentFileName + "_InitUploadSigned.xml";
                     initUploadSignedDocument.Save(initUploadSignedFileName);
-                    sendRequestWilcza.SetAttribute("initUploadSignedFile", initUploadSignedFileName);
+                    innerSendRequest.SetAttribute("initUploadSignedFile", initUploadSignedFileName);
                 }
 
                 if (jpkDocumentParts != null) {
                     for (Int32 i = 0; i < jpkDocumentParts.Count; i++) {
-                        XmlElement wilczaPart = outputDocument.CreateElement("jpkDocumentPart");
-                        wilczaPart.SetAttribute("encryptedFileName", jpkDocumentParts[i].EncryptedFileName);
-                        wilczaPart.SetAttribute("encryptedFilePath", jpkDocumentParts[i].EncryptedFilePath);
-                        wilczaPart.SetAttribute("encryptedContentLength", string.Format("{0}", jpkDocumentParts[i].EncryptedContentLength));
-                        wilczaPart.SetAttribute("encryptedMd5ChecksumBase64", jpkDocumentParts[i].EncryptedMd5ChecksumBase64);
-                        sendRequestWilcza.AppendChild(wilczaPart);
+                        XmlElement documentPart = outputDocument.CreateElement("jpkDocumentPart");
+                        documentPart.SetAttribute("encryptedFileName", jpkDocumentParts[i].EncryptedFileName);
+                        documentPart.SetAttribute("encryptedFilePath", jpkDocumentParts[i].EncryptedFilePath);
+                        documentPart.SetAttribute("encryptedContentLength", string.Format("{0}", jpkDocumentParts[i].EncryptedContentLength));
+                        documentPart.SetAttribute("encryptedMd5ChecksumBase64", jpkDocumentParts[i].EncryptedMd5ChecksumBase64);
+                        innerSendRequest.AppendChild(documentPart);
                     }
                 }
 
-                sendRequest.AppendChild(sendRequestWilcza);
+                sendRequest.AppendChild(innerSendRequest);
                 outputDocument.FirstChild.AppendChild(sendRequest);
             }
         }
@@ -610,8 +610,8 @@ namespace JPKSend {
                     if (node.Name == "Naglowek" || node.LocalName == "Naglowek" || node.Name == "tns:Naglowek") {
                         XmlNode node2 = node.FirstChild;
 
-                        var leci1 = false;
-                        var leci2 = false;
+                        var formCodeFound = false;
+                        var formVariantFound = false;
 
                         while (!isOK && node2 != null) {
                             if (node2.Name == "KodFormularza" || node2.LocalName == "KodFormularza" || node2.Name == "tns:KodFormularza") {
@@ -622,15 +622,15 @@ namespace JPKSend {
                                 Log.Add(" jpkFormCode = " + jpkFormCode);
                                 Log.Add(" jpkSchemaVersion = " + jpkSchemaVersion);
                                 Log.Add(" jpkSystemCode = " + jpkSystemCode);
-                                leci1 = true;
+                                formCodeFound = true;
                             }
 
                             if (node2.Name == "WariantFormularza" || node2.LocalName == "WariantFormularza" || node2.Name == "tns:WariantFormularza") {
                                 jpkFormVariant = node2.InnerText;
                                 Log.Add(" jpkFormVariant = " + jpkFormVariant);
-                                leci2 = true;
+                                formVariantFound = true;
                             }
-                            if (leci1 & leci2) {
+                            if (formCodeFound & formVariantFound) {
                                 Log.Add("Wystarczy.");
                                 isOK = true;
                             }
@@ -1036,10 +1036,10 @@ namespace JPKSend {
                 initUploadDocument.LoadXml(xmlStr);
 
                 if (outputDocument != null) {
-                    XmlElement robocza = (XmlElement)outputDocument.ImportNode(initUploadDocument.FirstChild, true);
-                    XmlElement wilcza = outputDocument.CreateElement("CreatedInitUploadMessage");
-                    wilcza.AppendChild(robocza);
-                    outputDocument.FirstChild.AppendChild(wilcza);
+                    XmlElement createdInitUpload = (XmlElement)outputDocument.ImportNode(initUploadDocument.FirstChild, true);
+                    XmlElement createdInitUploadMessage = outputDocument.CreateElement("CreatedInitUploadMessage");
+                    createdInitUploadMessage.AppendChild(createdInitUpload);
+                    outputDocument.FirstChild.AppendChild(createdInitUploadMessage);
                 }
             }
             catch (Exception e) {
@@ -1213,21 +1213,21 @@ namespace JPKSend {
                         if (!powtarzaj) {
                             Log.Add("Podpisany!");
                             if (outputDocument != null) {
-                                XmlElement temp;
+                                XmlElement signedInitUpload;
                                 if (initUploadSignedDocument.MustBeXml().FirstChild
                                         .GetType() == typeof(XmlElement)) {
-                                    temp = (XmlElement)outputDocument.ImportNode(
+                                    signedInitUpload = (XmlElement)outputDocument.ImportNode(
                                         initUploadSignedDocument.MustBeXml().FirstChild, true);
                                 } else {
-                                    temp = (XmlElement)outputDocument.ImportNode(
+                                    signedInitUpload = (XmlElement)outputDocument.ImportNode(
                                         initUploadSignedDocument.MustBeXml().FirstChild
                                                                 .NextSibling, true);
                                 }
 
-                                XmlElement temp2 =
+                                XmlElement signedInitUploadMessage =
                                     outputDocument.CreateElement("SignedInitUploadMessage");
-                                temp2.AppendChild(temp);
-                                outputDocument.FirstChild.AppendChild(temp2);
+                                signedInitUploadMessage.AppendChild(signedInitUpload);
+                                outputDocument.FirstChild.AppendChild(signedInitUploadMessage);
                             }
                         }
                     }
@@ -1440,23 +1440,23 @@ namespace JPKSend {
                             int contentLength = (int)info.Length;
 
                             string querystring = new System.Uri(part.UrlToSend).Query;
-                            var parts = part.UrlToSend.Substring(0, part.UrlToSend.Length - querystring.Length);
-                            var request = string.Format(CultureInfo.InvariantCulture, "{0}{1}", parts, querystring);
+                            var blobContainerUri = part.UrlToSend.Substring(0, part.UrlToSend.Length - querystring.Length);
+                            var requestUri = string.Format(CultureInfo.InvariantCulture, "{0}{1}", blobContainerUri, querystring);
 
-                            HttpWebRequest request2 = (HttpWebRequest)WebRequest.Create(request);
-                            request2.Method = "PUT";
-                            request2.Headers.Add("x-ms-blob-type", "BlockBlob");
-                            request2.Headers.Add("Content-MD5", part.EncryptedMd5ChecksumBase64);
-                            request2.ContentLength = contentLength;
-                            request2.ContentType = "application/octet-stream";
+                            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(requestUri);
+                            request.Method = "PUT";
+                            request.Headers.Add("x-ms-blob-type", "BlockBlob");
+                            request.Headers.Add("Content-MD5", part.EncryptedMd5ChecksumBase64);
+                            request.ContentLength = contentLength;
+                            request.ContentType = "application/octet-stream";
                             Log.Add("Przygotowano web request");
                             Log.Add("  urlToSend: " + part.UrlToSend);
                             Log.Add("  queryString: " + querystring);
-                            Log.Add("  blobContainerUri: " + parts);
-                            Log.Add("  requestUri: " + request);
+                            Log.Add("  blobContainerUri: " + blobContainerUri);
+                            Log.Add("  requestUri: " + requestUri);
                             Log.Add("  contentLength: " + contentLength);
                             Log.Add("  Content-MD5: " + part.EncryptedMd5ChecksumBase64);
-                            using (Stream stream = request2.GetRequestStream()) {
+                            using (Stream stream = request.GetRequestStream()) {
                                 using (var filestream = File.Open(part.EncryptedFilePath, FileMode.Open, FileAccess.Read)) {
                                     Byte[] buffer = new Byte[contentLength];
                                     int r = 0;
@@ -1475,7 +1475,7 @@ namespace JPKSend {
                             }
                             Log.Add("Wysłano!");
 
-                            using (HttpWebResponse response = (HttpWebResponse)request2.GetResponse()) {
+                            using (HttpWebResponse response = (HttpWebResponse)request.GetResponse()) {
                                 Log.Add("Otrzymano odpowiedź");
                                 
                                 string responseFromServer = new StreamReader(response.GetResponseStream()).ReadToEnd();
@@ -1651,14 +1651,14 @@ namespace JPKSend {
                     description = description.Replace("–", "-"); // en dash on hyphen-minus
                 }
 
-                XmlElement z = outputDocument.CreateElement("Status");
-                outputDocument.FirstChild.AppendChild(z);
+                XmlElement status = outputDocument.CreateElement("Status");
+                outputDocument.FirstChild.AppendChild(status);
 
-                z.SetAttribute("code", code);
-                z.SetAttribute("description", description);
-                z.SetAttribute("upo", upo);
-                z.SetAttribute("details", details);
-                z.SetAttribute("timestamp", timestamp);
+                status.SetAttribute("code", code);
+                status.SetAttribute("description", description);
+                status.SetAttribute("upo", upo);
+                status.SetAttribute("details", details);
+                status.SetAttribute("timestamp", timestamp);
             }
         }
 
@@ -1688,8 +1688,8 @@ namespace JPKSend {
                 var match = regex.Match(resp);
                 if (match.Success) {
                     if (outputDocument != null) {
-                        XmlElement z = outputDocument.CreateElement("Status");
-                        outputDocument.FirstChild.AppendChild(z);
+                        XmlElement status = outputDocument.CreateElement("Status");
+                        outputDocument.FirstChild.AppendChild(status);
 
                         var code = match.Groups["status"].Value;
                         var description = match.Groups["description"].Value;
@@ -1700,24 +1700,24 @@ namespace JPKSend {
                         if (code == "200") {
                             upo = GetUpoMicro();
                         }
-                        z.SetAttribute("code", code);
-                        z.SetAttribute("description", description);
-                        z.SetAttribute("upo", upo);
-                        z.SetAttribute("details", string.Empty);
-                        z.SetAttribute("timestamp", string.Empty);
+                        status.SetAttribute("code", code);
+                        status.SetAttribute("description", description);
+                        status.SetAttribute("upo", upo);
+                        status.SetAttribute("details", string.Empty);
+                        status.SetAttribute("timestamp", string.Empty);
                     }
                 }
                 else {
                     var regex2 = new Regex("Nieprawidłowy numer referencyjny", RegexOptions.Compiled);
                     if (regex2.Match(resp).Success) {
-                        XmlElement z = outputDocument.CreateElement("Status");
-                        outputDocument.FirstChild.AppendChild(z);
+                        XmlElement status = outputDocument.CreateElement("Status");
+                        outputDocument.FirstChild.AppendChild(status);
 
-                        z.SetAttribute("code", "300");
-                        z.SetAttribute("description", "Nieprawidłowy numer referencyjny");
-                        z.SetAttribute("upo", string.Empty);
-                        z.SetAttribute("details", string.Empty);
-                        z.SetAttribute("timestamp", string.Empty);
+                        status.SetAttribute("code", "300");
+                        status.SetAttribute("description", "Nieprawidłowy numer referencyjny");
+                        status.SetAttribute("upo", string.Empty);
+                        status.SetAttribute("details", string.Empty);
+                        status.SetAttribute("timestamp", string.Empty);
                     }
                     else {
                         errorMessage = "Problem z odczytem statusu z " + resp;
