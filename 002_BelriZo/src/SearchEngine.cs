@@ -28,7 +28,7 @@ namespace BelriZo
         /// check answers true. If it throws again while the interval is already 10 s, it answers
         /// false. Once the main application is found again, the interval goes back to 200 ms.
         /// </summary>
-        private bool IsMainProcessRuning
+        private bool IsMainProcessRunning
         {
             get
             {
@@ -658,7 +658,7 @@ namespace BelriZo
             }
 
             // sprawdzanie czy działa mk.exe
-            if ( this.IsMainProcessRuning == false && TerminationRequired != null )
+            if ( this.IsMainProcessRunning == false && TerminationRequired != null )
             {
                 TerminationRequired(this, new EventArgs());
             }
@@ -706,10 +706,10 @@ namespace BelriZo
         /// </summary>
         private void OnStateReadyToClearFormOrClearFormIssued()
         {
-            HtmlElement reset = webBrowser.Document.GetElementById("b-8"); ;
-            HtmlElement button = webBrowser.Document.GetElementById("b-9"); ;
+            HtmlElement searchButton = webBrowser.Document.GetElementById("b-8");
+            HtmlElement clearButton = webBrowser.Document.GetElementById("b-9");
 
-            if (reset != null && reset.Enabled)
+            if (searchButton != null && searchButton.Enabled)
             {
                 // stan
                 Log.Add("> ready to search (clear form)");
@@ -717,10 +717,10 @@ namespace BelriZo
                 this.notReadyTryNo = 0;
                 this.notReadyTryBigNo = 0;
             }
-            else if (this.state == State.ReadyToClearForm && reset != null && !reset.Enabled && button != null)
+            else if (this.state == State.ReadyToClearForm && searchButton != null && !searchButton.Enabled && clearButton != null)
             {
                 Log.Add("najpierw wyczysc");
-                button.InvokeMember("click");
+                clearButton.InvokeMember("click");
                 Log.Add("> clear form issued");
                 this.state = State.ClearFormIssued;
             }
@@ -755,8 +755,8 @@ namespace BelriZo
             }
             else
             {
-                HtmlElement button = this.webBrowser.Document.GetElementById("b-8");
-                if (button == null || !button.Enabled)
+                HtmlElement searchButton = this.webBrowser.Document.GetElementById("b-8");
+                if (searchButton == null || !searchButton.Enabled)
                 {
                     Log.Add("? no button");
                     this.notReadyTryNo++;
@@ -877,7 +877,7 @@ namespace BelriZo
         #endregion
 
         #region private fields
-        // iinternal state
+        // internal state
         private State state = State.Initializing;
         private int notReadyTryNo = 0;
         private int notReadyTryBigNo = 0;
