@@ -13,14 +13,14 @@ namespace BelriZo
         /// Fixed ISO 8601 style stamp, for example 2001-02-03T04:05:06Z; the Z is correct only for
         /// a UTC input.
         /// </summary>
-        public static String DateTimeToCanonicalRepresentation(DateTime ahora)
+        public static String DateTimeToCanonicalRepresentation(DateTime dateTime)
         {
-            return (ahora.Year.ToString("0000") + "-" +
-                    ahora.Month.ToString("00") + "-" +
-                    ahora.Day.ToString("00") + "T" +
-                    ahora.Hour.ToString("00") + ":" +
-                    ahora.Minute.ToString("00") + ":" +
-                    ahora.Second.ToString("00") + "Z");
+            return (dateTime.Year.ToString("0000") + "-" +
+                    dateTime.Month.ToString("00") + "-" +
+                    dateTime.Day.ToString("00") + "T" +
+                    dateTime.Hour.ToString("00") + ":" +
+                    dateTime.Minute.ToString("00") + ":" +
+                    dateTime.Second.ToString("00") + "Z");
         }
 
         public static String NowInCanonicalRepresentation()
