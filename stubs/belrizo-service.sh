@@ -16,4 +16,4 @@ cp "$(command -v sleep)" "$mk"
 sleep 1
 cd "$raport"
 MONO_BROWSER_ENGINE=webkit MONO_IOMAP=all http_proxy="http://127.0.0.1:$port" \
-  mono "$root/002_BelriZo/bin/Debug/net48/BelriZo.exe" -service -input "$input" -raport "$raport"
+  mono "$root/BelriZo/bin/Debug/net48/BelriZo.exe" -service -input "$input" -raport "$raport"
