@@ -26,7 +26,6 @@ namespace JPKSend
 			bool tUseEsb = false;
       string ReferenceNumber = "";
       string tInFile = "";
-      string tResultFile = "";
       string tResumeFile = "";
       string tData = "";
       string tStatusOutFile = "";
