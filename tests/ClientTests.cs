@@ -29,6 +29,9 @@ namespace Tests
             File.WriteAllText(seriesFile, Utils.SerializeToString(series));
             File.Copy("/bin/sleep", Path.Combine(work, "Mk.exe"));
             Process main = Process.Start(new ProcessStartInfo(Path.Combine(work, "Mk.exe"), "infinity") { UseShellExecute = false });
+            // WinForms starts here before it does in the service's domain: GTK's start is not safe
+            // from two threads at once
+            new System.Windows.Forms.Form().Dispose();
             string baseDirectory = AppDomain.CurrentDomain.BaseDirectory;
             Thread service = new Thread(() => AppDomain.CreateDomain("service", null, new AppDomainSetup { ApplicationBase = baseDirectory })
                 .ExecuteAssembly(Path.Combine(baseDirectory, "BelriZo.exe"), new[] { "-service", "-input", input, "-raport", input }));
@@ -38,8 +41,9 @@ namespace Tests
                 // the service's domain has started once it has begun its log (the client waits for
                 // its mutex)
                 WaitFor(Path.Combine(input, "pp_service.log"));
-                // a click where the dialog shows its cancel button, 5 s after it appears
-                Process.Start(new ProcessStartInfo("timeout", "60 xdotool search --sync --onlyvisible --name ^Anuluj$ sleep 5 mousemove --window %1 38 12 click 1") { UseShellExecute = false });
+                // a click where the dialog shows its cancel button, 5 s after it appears; tried again
+                // when xdotool stops on a window that closed while it looked
+                Process.Start(new ProcessStartInfo("timeout", "60 sh -c 'until xdotool search --onlyvisible --name ^Anuluj$ sleep 5 mousemove --window %1 38 12 click 1; do sleep 0.5; done'") { UseShellExecute = false });
                 using (new Dialogs())
                 {
                     Program.Main(new[] { "-multiple", seriesFile, "-output", output, "-input", input });
